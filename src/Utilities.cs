@@ -17,11 +17,8 @@ namespace HSUtils
         /// </summary>
         public static IntPtr loadLibrary(string path)
         {
-            IntPtr retValue = IntPtr.Zero;
-            if (!NativeLibrary.TryLoad(Path.GetFullPath(path), out retValue))
-            {
-                retValue = IntPtr.Zero;
-            }
+            // On failure the handle is left as IntPtr.Zero.
+            NativeLibrary.TryLoad(Path.GetFullPath(path), out IntPtr retValue);
             return retValue;
         }
 
@@ -30,11 +27,8 @@ namespace HSUtils
         /// </summary>
         public static IntPtr getProcedureAddress(IntPtr module, string name)
         {
-            IntPtr retValue = IntPtr.Zero;
-            if (!NativeLibrary.TryGetExport(module, name, out retValue))
-            {
-                retValue = IntPtr.Zero;
-            }
+            // On failure the address is left as IntPtr.Zero.
+            NativeLibrary.TryGetExport(module, name, out IntPtr retValue);
             return retValue;
         }
 
