@@ -225,6 +225,7 @@ namespace HSGEMHealV2
                 _hGHModule = IntPtr.Zero;
                 _hGCModule = IntPtr.Zero;
 
+                _weInitalised = false;
                 _initialized = false;
             }
             return retValue;

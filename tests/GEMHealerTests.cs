@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Xunit;
 
 // The token library's state belongs to the process, so no two tests may use it at once.
@@ -17,6 +18,9 @@ namespace HSGEMHealV2.Tests
         private const string TokenLibrary = "/usr/lib/softhsm/libsofthsm2.so";
         private const string Reader = "Reader 0";
         private const string Pin = "1234";
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private delegate uint C_InitializePtr(IntPtr initArgs);
 
         private static readonly string HealLibrary = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/libgemheal.so"));
 
@@ -56,6 +60,17 @@ namespace HSGEMHealV2.Tests
 
             Assert.True(_healer.Uninitialize());
             Assert.False(_healer.Initalized);
+
+            // Now the second instance starts the token library, so the first one must not
+            // finalize it after initializing once more.
+            Assert.True(second.Initialize());
+            Assert.True(_healer.Initialize());
+            Assert.True(_healer.Uninitialize());
+            IntPtr token = NativeLibrary.Load(TokenLibrary);
+            C_InitializePtr cInitialize = Marshal.GetDelegateForFunctionPointer<C_InitializePtr>(NativeLibrary.GetExport(token, "C_Initialize"));
+            Assert.Equal(0x191u, cInitialize(IntPtr.Zero));
+            NativeLibrary.Free(token);
+            Assert.True(second.Uninitialize());
         }
 
         [Fact]
