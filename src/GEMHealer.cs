@@ -244,7 +244,7 @@ namespace HSGEMHealV2
 
         public uint GemAnalyzeCard(string SzReaderName, string szPIN, ref int piCardModified)
         {
-            uint retValue = 0;
+            uint retValue = CKR_OK;
             try
             {
                 if (string.IsNullOrWhiteSpace(SzReaderName))
@@ -268,7 +268,7 @@ namespace HSGEMHealV2
                 // piCardModified is passed straight through to the native call and is written by
                 // it. After the earlier checks fail, it keeps the caller's value.
                 retValue = GemAnalyzeCardDelegate(SzReaderName, szPIN, ref piCardModified);
-                if (retValue != 0)
+                if (retValue != CKR_OK)
                 {
                     throw new Exception("GemAnalyzeCard method from the Gem Heal library failed. Error code: 0x" + retValue.ToString("X8"));
                 }
@@ -279,7 +279,7 @@ namespace HSGEMHealV2
                 // A nonzero code set before the throw is kept, whether it is an argument or state
                 // code or the native library's own result. Only an unexpected exception with no
                 // code yet becomes 5, so callers always get a nonzero value on failure.
-                if (retValue == 0)
+                if (retValue == CKR_OK)
                 {
                     retValue = 5; // CKR_GENERAL_ERROR
                 }
@@ -291,7 +291,7 @@ namespace HSGEMHealV2
 
         public uint GemHeal(string SzReaderName, string szPIN, ref int piCardModified)
         {
-            uint retValue = 0;
+            uint retValue = CKR_OK;
             try
             {
                 if (string.IsNullOrWhiteSpace(SzReaderName))
@@ -313,7 +313,7 @@ namespace HSGEMHealV2
 
 
                 retValue = GemHealDelegate(SzReaderName, szPIN, ref piCardModified);
-                if (retValue != 0)
+                if (retValue != CKR_OK)
                 {
                     throw new Exception("GemHeal method from the Gem Heal library failed. Error code: 0x" + retValue.ToString("X8"));
                 }
@@ -321,7 +321,7 @@ namespace HSGEMHealV2
             }
             catch (Exception ex)
             {
-                if (retValue == 0)
+                if (retValue == CKR_OK)
                 {
                     retValue = 5; // CKR_GENERAL_ERROR
                 }
@@ -339,7 +339,7 @@ namespace HSGEMHealV2
         /// </summary>
         public uint GemAnalyzeAndHealCard(string SzReaderName, string szPIN, ref bool healed)
         {
-            uint retValue = 0;
+            uint retValue = CKR_OK;
             healed = false;
             try
             {
@@ -366,13 +366,13 @@ namespace HSGEMHealV2
                 // their own failures. A failure here is therefore logged twice, once inside the
                 // call and once by this method's catch.
                 retValue = GemAnalyzeCard(SzReaderName, szPIN, ref iCardModified);
-                if (retValue != 0)
+                if (retValue != CKR_OK)
                 {
                     throw new Exception("GemAnalyzeCard failed");
                 }
                 else
                 {
-                    if (retValue == 0)
+                    if (retValue == CKR_OK)
                     {
                         // Any value other than 1, including other nonzero values, is treated as
                         // needing no heal.
@@ -381,7 +381,7 @@ namespace HSGEMHealV2
                             // The same iCardModified variable is handed to the heal call, so its
                             // value afterwards is whatever the heal library writes back.
                             retValue = GemHeal(SzReaderName, szPIN, ref iCardModified);
-                            if (retValue != 0)
+                            if (retValue != CKR_OK)
                             {
                                 throw new Exception("GemHeal operation failed for Smart Card in Reader '" + SzReaderName + "'");
                             }
@@ -399,7 +399,7 @@ namespace HSGEMHealV2
             }
             catch (Exception ex)
             {
-                if (retValue == 0)
+                if (retValue == CKR_OK)
                 {
                     retValue = 5; // CKR_GENERAL_ERROR
                 }
