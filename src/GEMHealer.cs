@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace HSGEMHealV2
@@ -28,21 +26,21 @@ namespace HSGEMHealV2
     public class GEMHealer
     {
         // Delegates
-        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate uint GemAnalyzeCardPtr(
             string szSlotName,
             string szPIN,
             ref int piCardModified);
 
-        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate uint GemHealCardPtr(
             string szSlotName,
             string szPIN,
             ref int piCardModified);
 
-        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate uint C_InitializePtr(IntPtr initArgs);
-        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate uint C_FinalizePtr(IntPtr pReserved);
 
         // Member variables
@@ -431,7 +429,7 @@ namespace HSGEMHealV2
                 {
                     throw new Exception("Failed to map 'C_Initialize'");
                 }
-                C_InitializeDelegate = (C_InitializePtr)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(tPtr, typeof(C_InitializePtr));
+                C_InitializeDelegate = (C_InitializePtr)Marshal.GetDelegateForFunctionPointer(tPtr, typeof(C_InitializePtr));
                 if (C_InitializeDelegate == null)
                 {
                     throw new Exception("Failed to marshall 'C_Initialize' to delegate");
@@ -442,7 +440,7 @@ namespace HSGEMHealV2
                 {
                     throw new Exception("Failed to map 'C_Finalize'");
                 }
-                C_FinalizeDelegate = (C_FinalizePtr)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(tPtr, typeof(C_FinalizePtr));
+                C_FinalizeDelegate = (C_FinalizePtr)Marshal.GetDelegateForFunctionPointer(tPtr, typeof(C_FinalizePtr));
                 if (C_FinalizeDelegate == null)
                 {
                     throw new Exception("Failed to marshall 'C_Finalize' to delegate");
@@ -487,7 +485,7 @@ namespace HSGEMHealV2
                 {
                     throw new Exception("Failed to map 'GemAnalyzeCard'");
                 }
-                GemAnalyzeCardDelegate = (GemAnalyzeCardPtr)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(tPtr, typeof(GemAnalyzeCardPtr));
+                GemAnalyzeCardDelegate = (GemAnalyzeCardPtr)Marshal.GetDelegateForFunctionPointer(tPtr, typeof(GemAnalyzeCardPtr));
                 if (GemAnalyzeCardDelegate == null)
                 {
                     throw new Exception("Failed to marshall 'GemAnalyzeCard' delegate");
@@ -498,7 +496,7 @@ namespace HSGEMHealV2
                 {
                     throw new Exception("Failed to map 'GemHealCard'");
                 }
-                GemHealDelegate = (GemHealCardPtr)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(tPtr, typeof(GemHealCardPtr));
+                GemHealDelegate = (GemHealCardPtr)Marshal.GetDelegateForFunctionPointer(tPtr, typeof(GemHealCardPtr));
                 if (GemHealDelegate == null)
                 {
                     throw new Exception("Failed to marshall 'GemHealCard' delegate");
